@@ -259,6 +259,10 @@ public partial class ThreadInfo : IDisposable
 
         Monitor.Enter(locky);
 
+        // The slot is back only if the reopen has worked as well :
+        if ((TheRetVal == 1))
+            TheRetVal = (timeout_status2 == true) ? 0 : (int)aFuncData.result;
+
         if ((TheRetVal == 1) && (timeout_status2 == false))
         {
             the_inst.init[(fpa_adj)] = true;
@@ -270,6 +274,8 @@ public partial class ThreadInfo : IDisposable
             the_inst.stops[(fpa_adj)] = true;
             the_inst.threads[(fpa_adj)].Abort();
             Monitor.Pulse(locky);
+            // The killed thread may die holding its lock, so the slot gets a new one.
+            the_inst.locks[(fpa_adj)] = new object();
         }
 
         Monitor.Exit(locky);
@@ -361,13 +367,11 @@ public partial class ThreadInfo : IDisposable
 
         int TheRetVal = (int)aFuncData.result;
 
-        if (TheRetVal == 1)
-        {
-            the_inst.stops[(fpa_adj)] = false;
-            the_inst.enabled[(fpa_adj)] = false;
-            the_inst.init[(fpa_adj)] = false;
-            the_inst.exitStatus[(fpa_adj)] = false;
-        }
+        // The worker has ended even if the close failed, so the slot is free again.
+        the_inst.stops[(fpa_adj)] = false;
+        the_inst.enabled[(fpa_adj)] = false;
+        the_inst.init[(fpa_adj)] = false;
+        the_inst.exitStatus[(fpa_adj)] = false;
 
         Monitor.Exit(locky);
 

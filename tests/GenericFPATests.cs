@@ -83,6 +83,26 @@ public class GenericFPATests : IDisposable
         Assert.False(old_worker.IsAlive);
         Assert.True(the_inst.GetThread(0).IsAlive);
         Assert.True(the_inst.GetInit(0) && the_inst.GetEnabled(0));
+
+        // The adapter is pulled out after the reopen's close and before its open.
+        FpaAdapters.ResponseDelay = 500;
+        Thread unplug = new Thread(() =>
+        {
+            while (the_inst.GetFuncData(0).funcId != 14) Thread.Sleep(1);
+            while (the_inst.GetFuncData(0).funcId != 6) Thread.Sleep(1);
+            FpaAdapters.Attached = 0;
+        }) { IsBackground = true };
+        unplug.Start();
+        Assert.Equal(0, ThreadInfo.Local_ForcedReopenInstance(0));
+        Assert.False(the_inst.GetInit(0) || the_inst.GetEnabled(0));
+
+        // The killed worker leaves the slot free to open again.
+        FpaAdapters.Attached = 1;
+        int answer = 0;
+        Thread open_again = new Thread(() => answer = ThreadInfo.Local_OpenOneInstance(0)) { IsBackground = true };
+        open_again.Start();
+        Assert.True(open_again.Join(5000));
+        Assert.Equal(1, answer);
     }
 
     [Fact]
@@ -96,6 +116,13 @@ public class GenericFPATests : IDisposable
         Assert.False(worker.IsAlive);
         Assert.False(the_inst.GetInit(0) || the_inst.GetEnabled(0));
         Assert.Equal(0, ThreadInfo.Local_CloseOneInstance(0));
+
+        // A close that the adapter refuses still ends the worker and frees the slot.
+        Assert.Equal(1, ThreadInfo.Local_OpenOneInstance(0));
+        FpaAdapters.Attached = 0;
+        Assert.Equal(0, ThreadInfo.Local_CloseOneInstance(0));
+        Assert.Equal(0, ThreadInfo.Local_CloseOneInstance(0));
+        FpaAdapters.Attached = 1;
 
         Assert.Equal(1, ThreadInfo.Local_OpenOneInstance(0));
         FpaAdapters.ResponseDelay = 1500;
