@@ -215,6 +215,9 @@ public partial class ThreadInfo : IDisposable
 
         if ((timeout_status == true))
         {
+            // The new thread hangs as well: kill it, and the slot gets a new lock.
+            the_inst.threads[(fpa_adj)].Abort();
+            the_inst.locks[(fpa_adj)] = new object();
             return 0;
         }
 

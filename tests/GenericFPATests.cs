@@ -69,6 +69,11 @@ public class GenericFPATests : IDisposable
         Assert.Equal(GenericFPAFuncs.FPA_TIMEOUT_RESTART_SUCCESS, ThreadInfo.Local_OpenOneInstance(0));
         Assert.True(the_inst.GetInit(0) && the_inst.GetEnabled(0));
         Assert.True(the_inst.GetThread(0).IsAlive);
+
+        // When the reopen's close hangs too, the slot is given up and its thread ends.
+        FpaAdapters.ResponseDelay = 5500;
+        Assert.Equal(GenericFPAFuncs.FPA_TIMEOUT_RESTART_FAILURE, ThreadInfo.Local_OpenOneInstance(1));
+        Assert.True(the_inst.GetThread(1).Join(1000));
     }
 
     [Fact]
