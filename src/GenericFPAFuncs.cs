@@ -82,10 +82,6 @@ public class GenericFPAFuncs
             {
                 s = 1;
             }
-            else
-            {
-                s = s;
-            }
             i = (i + 1);
         }
         while ((i < MAX_FPA_INDEX));
@@ -114,11 +110,9 @@ public class GenericFPAFuncs
 
     public static void F_Enable_FPA_index(byte fpa)
     {
-        bool init = true;
-
         ThreadInfo the_inst = ThreadInfo.getInstance();
 
-        if (the_inst.GetInit(fpa) == init)
+        if (the_inst.GetInit(fpa) == true)
         {
             the_inst.SetEnabled(fpa, true);
         }
@@ -127,11 +121,9 @@ public class GenericFPAFuncs
 
     public static void F_Disable_FPA_index(byte fpa)
     {
-        bool init = true;
-
         ThreadInfo the_inst = ThreadInfo.getInstance();
 
-        if (the_inst.GetInit(fpa) == init)
+        if (the_inst.GetInit(fpa) == true)
         {
             the_inst.SetEnabled(fpa, false);
         }
@@ -144,9 +136,7 @@ public class GenericFPAFuncs
             return FPA_INVALID_NO;
         }
 
-        int retval = (int)ThreadInfo.getInstance().GetFuncData((fpa - 1)).result;
-
-        return retval;
+        return (int)ThreadInfo.getInstance().GetFuncData((fpa - 1)).result;
     }
 
 
