@@ -386,15 +386,15 @@ public partial class ThreadInfo : IDisposable
     private ThreadInfo()
     {
         this.globalLock = new object();
-        this.locks = new object[64];
-        this.requests = new bool[64];
-        this.stops = new bool[64];
-        this.enabled = new bool[64];
-        this.init = new bool[64];
-        this.threads = new Thread[64];
-        this.exitStatus = new bool[64];  // fixes thread kill timing bugs
+        this.locks = new object[GenericFPAFuncs.MAX_FPA_INDEX];
+        this.requests = new bool[GenericFPAFuncs.MAX_FPA_INDEX];
+        this.stops = new bool[GenericFPAFuncs.MAX_FPA_INDEX];
+        this.enabled = new bool[GenericFPAFuncs.MAX_FPA_INDEX];
+        this.init = new bool[GenericFPAFuncs.MAX_FPA_INDEX];
+        this.threads = new Thread[GenericFPAFuncs.MAX_FPA_INDEX];
+        this.exitStatus = new bool[GenericFPAFuncs.MAX_FPA_INDEX];  // fixes thread kill timing bugs
 
-        this.funcData = new ThreadInfo.FuncCall[64];
+        this.funcData = new ThreadInfo.FuncCall[GenericFPAFuncs.MAX_FPA_INDEX];
 
         this.fpa_index = -1;
 

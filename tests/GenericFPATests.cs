@@ -48,9 +48,9 @@ public class GenericFPATests : IDisposable
     {
         FpaAdapters.Attached = 1;
 
-        Assert.Equal(GenericFPAFuncs.FPA_INVALID_NO, ThreadInfo.Local_OpenOneInstance(64));
+        Assert.Equal(GenericFPAFuncs.FPA_INVALID_NO, ThreadInfo.Local_OpenOneInstance(GenericFPAFuncs.MAX_FPA_INDEX));
         Assert.Equal(GenericFPAFuncs.FPA_INVALID_NO, GenericFPAFuncs.F_LastStatus(0));
-        Assert.Equal(GenericFPAFuncs.FPA_INVALID_NO, GenericFPAFuncs.F_LastStatus(65));
+        Assert.Equal(GenericFPAFuncs.FPA_INVALID_NO, GenericFPAFuncs.F_LastStatus(GenericFPAFuncs.MAX_FPA_INDEX + 1));
 
         Assert.Equal(1, ThreadInfo.Local_OpenOneInstance(0));
         Thread worker = the_inst.GetThread(0);
@@ -147,7 +147,7 @@ public class GenericFPATests : IDisposable
     {
         Assert.Equal(1, GenericFPAFuncs.F_Set_FPA_index(5));
         Assert.Equal(5, GenericFPAFuncs.F_Get_FPA_index());
-        Assert.Equal(GenericFPAFuncs.FPA_INVALID_NO, GenericFPAFuncs.F_Set_FPA_index(65));
+        Assert.Equal(GenericFPAFuncs.FPA_INVALID_NO, GenericFPAFuncs.F_Set_FPA_index(GenericFPAFuncs.MAX_FPA_INDEX + 1));
         Assert.Equal(5, GenericFPAFuncs.F_Get_FPA_index());
     }
 
@@ -173,7 +173,7 @@ public class GenericFPATests : IDisposable
         int before = File.Exists(trace_file) ? File.ReadAllLines(trace_file).Length : 0;
 
         GenericFPAFuncs.F_Trace_ON();
-        Assert.Equal(371, GenericFPAFuncs.F_GenericDLLVer());
+        Assert.Equal(GenericFPAFuncs.GenericDLL_VERSION, GenericFPAFuncs.F_GenericDLLVer());
         GenericFPAFuncs.F_Trace_OFF();
         GenericFPAFuncs.F_GenericDLLVer();
 
